@@ -72,7 +72,9 @@ namespace Evritra.SystemNotificationPlugin
             SessionChanged = sessionChanged;
             // create the handle for the invisible window
             CreateParams prms = new CreateParams();
-            // A default CreateParams gives a hidden window whose only job is to receive messages.
+            // A default CreateParams gives a hidden window whose only job is to receive messages;
+            // Mono's window creation throws on a null caption.
+            prms.Caption = "";
             CreateHandle(prms);
             /// Receive session change notification
             WTSRegisterSessionNotification(Handle, NOTIFY_FOR_ALL_SESSIONS);

@@ -512,7 +512,7 @@ namespace Evritra.SystemNotificationPlugin
                         // missing task throws before it and lands in the catch.
                         if (taskToSet != null)
                         {
-                            regKey.SetValue("NextRunTime", nextTime, RegistryValueKind.String);
+                            regKey.SetValue("NextRunTime", nextTime.ToString(), RegistryValueKind.String);
                             _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Next run time first time is " + nextTime);
                         }
                     }
