@@ -72,8 +72,8 @@ namespace Evritra.SystemNotificationPlugin
             SessionChanged = sessionChanged;
             // create the handle for the invisible window
             CreateParams prms = new CreateParams();
-            // A default CreateParams gives a hidden window whose only job is to receive messages;
-            // Mono's window creation throws on a null caption.
+            // A default CreateParams gives a hidden window whose only job is to receive messages.
+            // Mono's window creation throws on a null caption, so it gets an empty one.
             prms.Caption = "";
             CreateHandle(prms);
             /// Receive session change notification

@@ -119,7 +119,7 @@ namespace SystemNotificationPlugin.Tests
         {
             var plugin = new Evritra.SystemNotificationPlugin.SystemNotificationPlugin(host);
             plugin.Init();
-            WaitFor(() => host.LogCount("DEBUG watching ") == tasks, 30);
+            WaitFor(() => host.LogCount("DEBUG watching SOFTWARE") == tasks, 30);
             return plugin;
         }
 
