@@ -8,6 +8,6 @@ here=$(cd "$(dirname "$0")" && pwd)
 policy=$(realpath "${1:-$here/stubs/ClientBroker/sample-policy.json}")
 state=$(realpath -m "${STATE:-$here/state}")
 mkdir -p "$state/registry" "$state/tasks" "$state/eventlog"
-dotnet build "$here/stubs/ClientBroker" -nologo -v q >&2
+build=$(dotnet build "$here/stubs/ClientBroker" -nologo -v q 2>&1) || { echo "$build" >&2; exit 1; }
 export MONO_REGISTRY_PATH="$state/registry" TASKSCHEDULER_STORE="$state/tasks" MONO_EVENTLOG_TYPE="local:$state/eventlog"
 exec xvfb-run -a mono "$here/stubs/ClientBroker/bin/Debug/net48/ClientBroker.exe" "$policy"

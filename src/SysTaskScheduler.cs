@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Evritra.PluginUtilities;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
@@ -57,7 +58,12 @@ namespace Evritra.SystemNotificationPlugin
         /// </summary>
         public bool TaskAlreadyExists(Trigger trigger)
         {
-            return EnabledTasks().ContainsValue(JsonConvert.SerializeObject(trigger));
+            string description = JsonConvert.SerializeObject(trigger);
+            using (TaskService taskService = new TaskService())
+            {
+                TaskFolder folder = taskService.GetFolder(_folderPath);
+                return folder != null && folder.Tasks.Any(task => task.Definition.RegistrationInfo.Description == description);
+            }
         }
 
         /// <summary>

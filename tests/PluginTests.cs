@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WindowsStandIns;
 using Xunit;
