@@ -96,6 +96,16 @@ namespace Evritra.SystemNotificationPlugin
         }
 
         /// <summary>
+        /// Ends the session notifications on the window's own thread, once its message loop has
+        /// ended; the window itself goes with that thread.
+        /// </summary>
+        public void Release()
+        {
+            WTSUnRegisterSessionNotification(Handle);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
         /// Actual WndProc(message processing) method for this invisible window.
         /// </summary>
         /// <param name="msg">Windows message</param>
@@ -120,8 +130,9 @@ namespace Evritra.SystemNotificationPlugin
                                     });
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                _pluginHost.LogMessage((uint)LogLevel.ERROR, "Exception occured while handling session change " + ex.Message);
                             }
                         }
                         break;
@@ -143,6 +154,7 @@ namespace Evritra.SystemNotificationPlugin
         public event SessionChangeEventHandler SessionChanged;
         private PluginHostInvokerV1 _pluginHost;
         private MessageHandlerWnd _messageHandlerWindow = null;
+        private Control _pumpThreadControl = null;
 
         /// <summary>
         /// Starts an instance of an invisible form in a separate thread.
@@ -168,11 +180,16 @@ namespace Evritra.SystemNotificationPlugin
             _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Subscribed to SessionSwitch event");
             // Create our message pump window
             _messageHandlerWindow = new MessageHandlerWnd(_pluginHost, SessionChanged);
+            // A hidden control made on this thread lets StopMessagePump run code on it
+            _pumpThreadControl = new Control() { Visible = false };
+            _ = _pumpThreadControl.Handle;
 
             // Unblocks StartMessagePump only after the window exists and is registered, so no
             // early logon notification is missed.
             messagePumpRunning.Set();
             Application.Run();
+            _pumpThreadControl.Dispose();
+            _messageHandlerWindow.Release();
         }
 
         /// <summary>
@@ -185,10 +202,9 @@ namespace Evritra.SystemNotificationPlugin
                 // Clearing the event here does not affect the window, which took its own copy of
                 // the handler when it was created.
                 SessionChanged = null;
-                // ExitThread ends only the message loop of the calling thread; calling from
-                // another thread relies on Application.Exit to close the pump thread's loop.
-                Application.ExitThread();
-                Application.Exit();
+                // ExitThread ends only the message loop of the calling thread, so it is run on the
+                // pump thread; Application.Exit would end every loop in the host process.
+                _pumpThreadControl.BeginInvoke(new MethodInvoker(Application.ExitThread));
             }
             catch { }
         }

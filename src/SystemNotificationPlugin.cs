@@ -451,14 +451,15 @@ namespace Evritra.SystemNotificationPlugin
             try
             {
                 // A trigger already present in the scheduler is not recreated, so restarts do not
-                // duplicate tasks; any creation failure is swallowed.
+                // duplicate tasks; a creation failure is logged and the trigger left unscheduled.
                 if (!_sysTaskScheduler.TaskAlreadyExists(trigger))
                 {
                     _sysTaskScheduler.CreateTask(SetTaskParams(trigger));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _pluginHost.LogMessage((uint)LogLevel.ERROR, "Exception occured while scheduling trigger " + ex.Message);
             }
             _pluginHost.LogMessage((uint)LogLevel.DEBUG, $"Thread ID: {System.Threading.Thread.CurrentThread.ManagedThreadId}, TASK DONE");
         }
@@ -501,19 +502,21 @@ namespace Evritra.SystemNotificationPlugin
                     // RecordTaskNextRunTime after a successful send.
                     if (regKey.GetValue("NextRunTime") == null)
                     {
-                        TaskService taskService = new TaskService();
-                        string taskPath = SchedulerTasksPath + "\\" + task.Key;
-                        _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Path is: " + taskPath);
-                        Microsoft.Win32.TaskScheduler.Task taskToSet = taskService.GetTask(taskPath);
-                        DateTime nextTime = DateTime.MaxValue;
-                        _ = taskToSet.NextRunTime;
-                        nextTime = taskToSet.NextRunTime;
-                        // The null check comes after NextRunTime has already been read, so a
-                        // missing task throws before it and lands in the catch.
-                        if (taskToSet != null)
+                        using (TaskService taskService = new TaskService())
                         {
-                            regKey.SetValue("NextRunTime", nextTime.ToString(), RegistryValueKind.String);
-                            _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Next run time first time is " + nextTime);
+                            string taskPath = SchedulerTasksPath + "\\" + task.Key;
+                            _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Path is: " + taskPath);
+                            Microsoft.Win32.TaskScheduler.Task taskToSet = taskService.GetTask(taskPath);
+                            DateTime nextTime = DateTime.MaxValue;
+                            _ = taskToSet.NextRunTime;
+                            nextTime = taskToSet.NextRunTime;
+                            // The null check comes after NextRunTime has already been read, so a
+                            // missing task throws before it and lands in the catch.
+                            if (taskToSet != null)
+                            {
+                                regKey.SetValue("NextRunTime", nextTime.ToString(), RegistryValueKind.String);
+                                _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Next run time first time is " + nextTime);
+                            }
                         }
                     }
                 }
@@ -596,6 +599,8 @@ namespace Evritra.SystemNotificationPlugin
             }
             catch
             {
+                // Partly filled params would schedule the task at a wrong time, so none is made
+                throw;
             }
             return taskParams;
         }
@@ -613,7 +618,7 @@ namespace Evritra.SystemNotificationPlugin
         {
             _pluginHost.LogMessage((uint)LogLevel.DEBUG, " delay in policy :" + trigger.TriggerParam.Delay);
             // Delay uses the XML duration format, e.g. "PT2H" gives 2 hours; an invalid value
-            // throws and SetTaskParams returns partially filled params.
+            // throws and no task is made for the trigger.
             return XmlConvert.ToTimeSpan(trigger.TriggerParam.Delay);
         }
 
@@ -729,11 +734,13 @@ namespace Evritra.SystemNotificationPlugin
                     regKey = Registry.LocalMachine.OpenSubKey(parent, true);
                     if (regKey != null)
                     {
-                        if (regKey.OpenSubKey(folders[i], true) == null)
+                        RegistryKey subKey = regKey.OpenSubKey(folders[i], true);
+                        if (subKey == null)
                         {
                             _pluginHost.LogMessage((uint)LogLevel.DEBUG, "creating folder:" + folders[i]);
-                            regKey.CreateSubKey(folders[i]);
+                            subKey = regKey.CreateSubKey(folders[i]);
                         }
+                        subKey.Close();
                         regKey.Close();
                         parent = parent + "\\" + folders[i];
                     }
@@ -751,9 +758,9 @@ namespace Evritra.SystemNotificationPlugin
                 // Written once and never overwritten, so it keeps the time of the plugin's very
                 // first run.
                 regKey.SetValue("FirstRunDate", dateTime.ToString(), RegistryValueKind.String);
-                regKey.Close();
                 this._pluginHost.LogMessage((uint)LogLevel.DEBUG, "Added first run date time for the plugin");
             }
+            regKey?.Close();
 
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json.Linq;
@@ -25,7 +26,16 @@ namespace SystemNotificationPlugin.Tests
             var plugin = new Evritra.SystemNotificationPlugin.SystemNotificationPlugin(host);
             plugin.Init();
             WaitFor(() => host.LogCount("no of timebased triggers") + host.LogCount("Exception occured while initiating") > 0, 30);
+            // The host's own window, on a thread of its own, outlives the plug-in's stop
+            Form hostWindow = new Form();
+            var hostUi = new Thread(() => Application.Run(hostWindow)) { IsBackground = true };
+            hostUi.Start();
+            WaitFor(() => hostWindow.IsHandleCreated, 10);
             plugin.Stop();
+            Thread.Sleep(1000);
+            Assert.True(hostUi.IsAlive);
+            Assert.False(hostWindow.IsDisposed);
+            hostWindow.Invoke(new MethodInvoker(hostWindow.Close));
 
             Assert.Equal(new[] { "Get-UdcStatus", "Get-DeviceConfig" }, host.Asked);
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryPath))
