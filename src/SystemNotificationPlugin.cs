@@ -481,9 +481,8 @@ namespace Evritra.SystemNotificationPlugin
                     continue;
                 }
                 RegistryMonitorClass.RegMonitorParams regParams = new RegistryMonitorClass.RegMonitorParams();
-                string keyPath;
                 regParams.hive = Registry.LocalMachine.Name;
-                keyPath = RegistryPath + "\\" + task.Key;
+                string keyPath = RegistryPath + "\\" + task.Key;
                 regParams.keyPath = keyPath;
                 regParams.valueName = "LastDate";
                 regParams.callbackMethod = RegChangeEventCallback;
@@ -494,7 +493,6 @@ namespace Evritra.SystemNotificationPlugin
                 _ = Task.Run(() => regMonitor.Start());
                 _regMonitor[task.Key] = regMonitor;
 
-                keyPath = RegistryPath + "\\" + task.Key;
                 regKey = Registry.LocalMachine.OpenSubKey(keyPath, true);
                 try
                 {
@@ -507,9 +505,7 @@ namespace Evritra.SystemNotificationPlugin
                             string taskPath = SchedulerTasksPath + "\\" + task.Key;
                             _pluginHost.LogMessage((uint)LogLevel.DEBUG, "Path is: " + taskPath);
                             Microsoft.Win32.TaskScheduler.Task taskToSet = taskService.GetTask(taskPath);
-                            DateTime nextTime = DateTime.MaxValue;
-                            _ = taskToSet.NextRunTime;
-                            nextTime = taskToSet.NextRunTime;
+                            DateTime nextTime = taskToSet.NextRunTime;
                             // The null check comes after NextRunTime has already been read, so a
                             // missing task throws before it and lands in the catch.
                             if (taskToSet != null)
