@@ -853,13 +853,11 @@ namespace Evritra.SystemNotificationPlugin
                 // The 64-bit view is opened explicitly so a 32-bit process reads the real
                 // Setup\Status key instead of the redirected one.
                 localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                statusKey = localKey.OpenSubKey(@"SYSTEM\\Setup\\Status");
-                int tempAuditBootValue = 0;
+                statusKey = localKey.OpenSubKey(@"SYSTEM\Setup\Status");
                 if (statusKey != null)
                 {
-                    tempAuditBootValue = (int)statusKey.GetValue("AuditBoot", 0);
+                    auditBootValue = (int)statusKey.GetValue("AuditBoot", 0);
                 }
-                auditBootValue = tempAuditBootValue;
             }
             catch (Exception)
             {
