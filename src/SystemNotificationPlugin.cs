@@ -432,7 +432,7 @@ namespace Evritra.SystemNotificationPlugin
                 {
                     // Each trigger is created on its own pool task; registry monitoring starts
                     // only after all of them finish so EnabledTasks includes the new tasks.
-                    taskArray.Add(Task.Run(() => sendTrigger(trigger)));
+                    taskArray.Add(Task.Run(() => ScheduleTrigger(trigger)));
                 }
                 await Task.WhenAll(taskArray);
 
@@ -445,7 +445,7 @@ namespace Evritra.SystemNotificationPlugin
         }
 
 
-        private void sendTrigger(Trigger trigger)
+        private void ScheduleTrigger(Trigger trigger)
         {
             _pluginHost.LogMessage((uint)LogLevel.DEBUG, $"Thread ID: {System.Threading.Thread.CurrentThread.ManagedThreadId}, trigger for: {trigger.TriggerAction.CmdParam.TargetName} oobe: {trigger.TriggerParam.Oobeproximity}");
             try
