@@ -627,7 +627,7 @@ namespace Evritra.SystemNotificationPlugin
         {
             this._pluginHost.LogMessage((uint)LogLevel.DEBUG, "invoking command " + trigger.TriggerAction.CmdParam.Command);
 
-            string responseCode = "";
+            string response = "";
             int retryCount = 3;
             int retry = 0;
             string keyPath = RegistryPath + "\\" + taskGuid;
@@ -649,9 +649,9 @@ namespace Evritra.SystemNotificationPlugin
 
                 do
                 {
-                    responseCode = this._pluginHost.SendToTarget(trigger.TriggerAction.CmdParam.Command, _configPolicy.SerializeData(trigger.TriggerAction.CmdParam.Data), trigger.TriggerAction.CmdParam.TargetId, trigger.TriggerAction.CmdParam.TargetName);
+                    response = this._pluginHost.SendToTarget(trigger.TriggerAction.CmdParam.Command, _configPolicy.SerializeData(trigger.TriggerAction.CmdParam.Data), trigger.TriggerAction.CmdParam.TargetId, trigger.TriggerAction.CmdParam.TargetName);
 
-                    if (!JsonConvert.DeserializeObject<Result>(responseCode).isSuccess)
+                    if (!JsonConvert.DeserializeObject<Result>(response).isSuccess)
                     {
                         this._pluginHost.LogMessage((uint)LogLevel.DEBUG, "failed to send to target");
                         // Failure with no user logged in stops retrying; the send waits for the
@@ -707,7 +707,7 @@ namespace Evritra.SystemNotificationPlugin
                 _pluginHost.LogMessage((uint)LogLevel.DEBUG, "lock released: " + taskGuid);
             }
 
-            this._pluginHost.LogMessage((uint)LogLevel.DEBUG, "Response from TargetId: " + trigger.TriggerAction.CmdParam.TargetId + " response: " + responseCode);
+            this._pluginHost.LogMessage((uint)LogLevel.DEBUG, "Response from TargetId: " + trigger.TriggerAction.CmdParam.TargetId + " response: " + response);
         }
 
         /// <summary>
